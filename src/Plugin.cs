@@ -171,11 +171,12 @@ namespace ItemLagFix
         /// <summary>
         /// Returns true only when Harmony applied the hook. A null target is treated in one of two
         /// ways. If optional, it is logged through Debug and not counted. Otherwise it counts as a
-        /// failure and logs a warning.
+        /// failure and logs a warning. When log is true, a successful patch is reported with one
+        /// info line; bulk and secondary hooks pass false and stay quiet.
         /// </summary>
         internal static bool Patch(MethodBase target, string what, HarmonyMethod prefix = null,
             HarmonyMethod postfix = null, HarmonyMethod transpiler = null, bool optional = false,
-            HarmonyMethod finalizer = null)
+            HarmonyMethod finalizer = null, bool log = true)
         {
             if (target == null)
             {
@@ -190,6 +191,7 @@ namespace ItemLagFix
                 // ones they need.
                 Harmony.Patch(target, prefix: prefix, postfix: postfix, transpiler: transpiler, finalizer: finalizer);
                 Patched++;
+                if (log) Log.LogInfo("Patched " + target.DeclaringType?.Name + "." + target.Name + " (" + what + ").");
                 return true;
             }
             catch (Exception e)

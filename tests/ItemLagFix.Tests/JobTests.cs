@@ -220,6 +220,15 @@ namespace ItemLagFix.Tests
             World.AsHost(P, () => P.GrabObjectClientRpc(true, item.NetworkObject));
             World.Frames(12);
             Assert.Null(P.currentlyHeldObjectServer);
+
+            var late = World.Item();
+            StartGrab(late);
+            P.Discard_performed(new UnityEngine.InputSystem.InputAction.CallbackContext(true));
+            World.Frames(20);
+            late.NetworkObject.ChangeOwnership(1);
+            World.AsHost(P, () => P.GrabObjectClientRpc(true, late.NetworkObject));
+            World.Frames(12);
+            Assert.Same(late, P.currentlyHeldObjectServer); // older than BufferWindowSeconds: dropped
         }
 
         [Fact]

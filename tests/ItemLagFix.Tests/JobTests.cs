@@ -32,19 +32,23 @@ namespace ItemLagFix.Tests
             g.AddComponent<StartOfRound>();
             g.AddComponent<RoundManager>();
             var net = g.AddComponent<GameNetworkManager>();
-            var pg = new GameObject();
-            pg.AddComponent<NetworkObject>().Spawn();
-            pg.GetComponent<NetworkObject>().ChangeOwnership(1);
-            Player = pg.AddComponent<PlayerControllerB>();
+            Player = Spawned<PlayerControllerB>();
+            Player.NetworkObject.ChangeOwnership(1);
             Player.playerClientId = 1;
             net.localPlayerController = Player;
         }
 
-        public static GrabbableObject Item(string name = "Flashlight")
+        /// <summary>A new GameObject with a spawned NetworkObject and the given component.</summary>
+        public static T Spawned<T>() where T : Component
         {
             var g = new GameObject();
             g.AddComponent<NetworkObject>().Spawn();
-            var item = g.AddComponent<GrabbableObject>();
+            return g.AddComponent<T>();
+        }
+
+        public static GrabbableObject Item(string name = "Flashlight")
+        {
+            var item = Spawned<GrabbableObject>();
             item.itemProperties = new Item { itemName = name };
             item.scrapValue = 30;
             return item;
@@ -106,7 +110,6 @@ namespace ItemLagFix.Tests
         [Fact]
         public void DropFreesHandsAtOnceAndSwallowsTheEcho()
         {
-            var _ = World.Player;
             var item = World.Item();
             World.Hold(item);
             P.DiscardHeldObject();
@@ -123,7 +126,6 @@ namespace ItemLagFix.Tests
         [Fact]
         public void DespawnFreesHandsAtOnce()
         {
-            var _ = World.Player;
             var item = World.Item("Key");
             World.Hold(item);
             P.DespawnHeldObject();
@@ -138,10 +140,8 @@ namespace ItemLagFix.Tests
         [Fact]
         public void FurniturePlacementIsLocalAndEchoIsSwallowed()
         {
-            var _ = World.Player;
-            var sg = new GameObject();
-            sg.AddComponent<NetworkObject>().Spawn();
-            var surface = sg.AddComponent<PlaceableObjectsSurface>();
+            var surface = World.Spawned<PlaceableObjectsSurface>();
+            var sg = surface.gameObject;
             sg.transform.position = new Vector3(0, 1, 0);
             surface.parentTo = sg.GetComponent<NetworkObject>();
             var item = World.Item();
@@ -165,7 +165,6 @@ namespace ItemLagFix.Tests
         [Fact]
         public void GrabIsPredictedConfirmedOrRolledBack()
         {
-            var _ = World.Player;
             var item = World.Item();
             int scrap = RoundManager.Instance.valueOfFoundScrapItems;
             StartGrab(item);
@@ -190,7 +189,6 @@ namespace ItemLagFix.Tests
         [Fact]
         public void UnansweredGrabRollsBackAndBlocklistUsesTheGamesGrab()
         {
-            var _ = World.Player;
             var item = World.Item("Big Bolt");
             StartGrab(item);
             World.Frames(20, 1f);
@@ -211,7 +209,6 @@ namespace ItemLagFix.Tests
         [Fact]
         public void DropPressedDuringGrabIsReplayedWhenItEnds()
         {
-            var _ = World.Player;
             var item = World.Item();
             StartGrab(item);
             P.Discard_performed(new UnityEngine.InputSystem.InputAction.CallbackContext(true));
@@ -234,9 +231,7 @@ namespace ItemLagFix.Tests
         [Fact]
         public void EnemyOfAnotherPlayerIsShownAhead()
         {
-            var g = new GameObject();
-            g.AddComponent<NetworkObject>().Spawn();
-            var enemy = g.AddComponent<EnemyAI>();
+            var enemy = World.Spawned<EnemyAI>();
             World.AsHost(enemy, () => enemy.UpdateEnemyPositionClientRpc(new Vector3(10, 0, 0)));
             World.Frames(1, 0.2f);
             World.AsHost(enemy, () => enemy.UpdateEnemyPositionClientRpc(new Vector3(11, 0, 0)));
@@ -250,7 +245,6 @@ namespace ItemLagFix.Tests
         [Fact]
         public void NagleIsOffOnlyWhileTheSettingIsOn()
         {
-            var _ = World.Player;
             var t = new FacepunchTransport();
             Assert.Equal(SendType.Reliable | SendType.NoNagle, t.NetworkDeliveryToSendType(NetworkDelivery.Reliable));
             Plugin.DisableNagle.Value = false;
@@ -261,7 +255,6 @@ namespace ItemLagFix.Tests
         [Fact]
         public void SimulatedLatencyIsAppliedOnConnectAndOnChange()
         {
-            var _ = World.Player;
             SteamClient.IsValid = true;
             Plugin.SimulatedLatencyMs.Value = 120;
             P.ConnectClientToPlayerObject();
@@ -273,10 +266,7 @@ namespace ItemLagFix.Tests
         [Fact]
         public void FindObjectOfTypeIsCached()
         {
-            var _ = World.Player;
-            var wg = new GameObject();
-            wg.AddComponent<NetworkObject>().Spawn();
-            var wolf = wg.AddComponent<BushWolfEnemy>();
+            var wolf = World.Spawned<BushWolfEnemy>();
             wolf.Update();
             Assert.Null(wolf.vehicle);
             var first = new GameObject().AddComponent<VehicleController>();
@@ -297,7 +287,6 @@ namespace ItemLagFix.Tests
         [Fact]
         public void LogSpamIsStrippedButWarningsStay()
         {
-            var _ = World.Player;
             var shower = new GameObject().AddComponent<ShowerTrigger>();
             shower.showerOn = true;
             shower.timeOn = 61f;
@@ -309,7 +298,6 @@ namespace ItemLagFix.Tests
         [Fact]
         public void InfoLogsCaptureNoStackTrace()
         {
-            var _ = World.Player;
             Assert.Equal(StackTraceLogType.None, Application.GetStackTraceLogType(LogType.Log));
         }
     }

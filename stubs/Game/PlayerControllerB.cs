@@ -184,13 +184,17 @@ namespace GameNetcodeStuff
             throwingObject = false;
         }
 
-        /// <summary>The held item is used up (a key on a door): it leaves the slot at once and is
-        /// hidden when the host's DespawnHeldObjectClientRpc arrives.</summary>
+        GrabbableObject despawningObject;
+
+        /// <summary>The held item is used up (a key on a door): it leaves the hands and slot at once
+        /// and is hidden when the host's DespawnHeldObjectClientRpc arrives.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DespawnHeldObject()
         {
             if (currentlyHeldObjectServer == null) return;
             throwingObject = true;
+            despawningObject = currentlyHeldObjectServer;
+            currentlyHeldObjectServer = null;
             ItemSlots[currentItemSlot] = null;
             isHoldingObject = false;
             DespawnHeldObjectServerRpc();
@@ -203,8 +207,7 @@ namespace GameNetcodeStuff
         public void DespawnHeldObjectClientRpc()
         {
             if (__rpc_exec_stage != __RpcExecStage.Execute) return;
-            if (currentlyHeldObjectServer != null) currentlyHeldObjectServer.EnableItemMeshes(false);
-            currentlyHeldObjectServer = null;
+            if (despawningObject != null) despawningObject.EnableItemMeshes(false);
             throwingObject = false;
         }
 

@@ -140,7 +140,7 @@ public class DepositItemsDesk : NetworkBehaviour
     public void PlaceItemOnCounter(PlayerControllerB playerWhoTriggered)
     {
         Debug.Log("Placing item on counter");
-        playerWhoTriggered.DiscardHeldObject(true, NetworkObject, transform.position);
+        playerWhoTriggered.DiscardHeldObject(true, NetworkObject, Vector3.zero);
     }
 }
 

@@ -130,6 +130,7 @@ namespace ItemLagFix.Tests
             World.Hold(item);
             P.DespawnHeldObject();
             Assert.False(P.throwingObject);
+            Assert.Null(P.currentlyHeldObjectServer);
             Assert.False(item.meshesEnabled);
             P.throwingObject = true;
             World.AsHost(P, P.DespawnHeldObjectClientRpc);

@@ -5,7 +5,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace ItemLagFix;
+namespace ItemLagFix.V1;
 
 // Counts predicted actions per key so the matching server echo can be swallowed. Entries older than
 // the expiry are dropped instead of consumed, so a lost echo never swallows a later, real one.

@@ -9,7 +9,7 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 
-namespace ItemLagFix;
+namespace ItemLagFix.V1;
 
 internal static class DropPrediction
 {

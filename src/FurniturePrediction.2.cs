@@ -9,7 +9,7 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
 
-namespace ItemLagFix;
+namespace ItemLagFix.V1;
 
 internal static class FurniturePrediction
 {

@@ -18,7 +18,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-namespace ItemLagFix
+namespace ItemLagFix.V1
 {
     /// <summary>
     /// On a remote client, vanilla waits for the host before a pick-up completes, so under lag
@@ -572,7 +572,7 @@ namespace ItemLagFix
                 {
                     // A dead or uncontrolled player gets no slot switch, only twoHanded cleared.
                     if (removedFromSlot && !p.isPlayerDead && p.isPlayerControlled)
-                        PCB.SwitchToItemSlot(p, s.PrevSlot);
+                        PCB.SwitchToItemSlot(p, s.PrevSlot, null);
                     else
                         p.twoHanded = false;
                     PCB.SetSpecialGrabAnimationBool(p, false, obj);

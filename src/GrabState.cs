@@ -6,7 +6,7 @@
 using GameNetcodeStuff;
 using UnityEngine;
 
-namespace ItemLagFix;
+namespace ItemLagFix.V1;
 
 // Per-grab state for the prediction.
 internal sealed class GrabState

@@ -16,7 +16,7 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-namespace ItemLagFix
+namespace ItemLagFix.V1
 {
     /// <summary>
     /// While a prediction holds the action lock, vanilla discards these actions silently, so

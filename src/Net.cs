@@ -8,7 +8,7 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 
-namespace ItemLagFix;
+namespace ItemLagFix.V1;
 
 // A remote client: a connected client that is not also the server.
 internal static class Net

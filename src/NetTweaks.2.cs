@@ -10,7 +10,7 @@ using HarmonyLib;
 using Steamworks.Data;
 using Unity.Netcode;
 
-namespace ItemLagFix
+namespace ItemLagFix.V1
 {
     // ------------------------------------------------------------------ Nagle
     static class NetTweaks

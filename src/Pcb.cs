@@ -10,7 +10,7 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
 
-namespace ItemLagFix;
+namespace ItemLagFix.V1;
 
 // Accessors and compiled closures over the game's private PlayerControllerB members, resolved once.
 internal static class PCB

@@ -17,7 +17,7 @@ using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 
-namespace ItemLagFix
+namespace ItemLagFix.V1
 {
     /// <summary>
     /// Replaces Object.FindObjectOfType&lt;T&gt;() - a scan of the whole scene - with a cached lookup for the places that run

@@ -13,7 +13,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 
-namespace ItemLagFix
+namespace ItemLagFix.V1
 {
     /// <summary>
     /// Removes the waiting that makes items feel heavy in Lethal Company: binds the settings and applies each part of the

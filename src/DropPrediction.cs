@@ -47,31 +47,31 @@ namespace ItemLagFix
             var t = typeof(DropPrediction);
 
             // ---- drops ------------------------------------------------------
-            var serverRpc = AccessTools.Method(pcbType, "ThrowObjectServerRpc");
-            var clientRpc = AccessTools.Method(pcbType, "ThrowObjectClientRpc");
+            var throwServerRpc = AccessTools.Method(pcbType, "ThrowObjectServerRpc");
+            var throwClientRpc = AccessTools.Method(pcbType, "ThrowObjectClientRpc");
             // The server index picks the item when predicting and the client index picks it in the
             // echo. The drop pair is patched only when both are found.
-            throwServerIdx = Net.RefArgIndex(serverRpc, "grabbedObject");
-            throwClientIdx = Net.RefArgIndex(clientRpc, "grabbedObject");
+            throwServerIdx = Net.RefArgIndex(throwServerRpc, "grabbedObject");
+            throwClientIdx = Net.RefArgIndex(throwClientRpc, "grabbedObject");
             if (throwServerIdx >= 0 && throwClientIdx >= 0)
             {
-                Plugin.Patch(serverRpc, "throw prediction", postfix: Plugin.HM(t, "ThrowServerRpcPostfix"));
-                Plugin.Patch(clientRpc, "throw echo", prefix: Plugin.HM(t, "ThrowClientRpcPrefix"));
+                Plugin.Patch(throwServerRpc, "throw prediction", postfix: Plugin.HM(t, "ThrowServerRpcPostfix"));
+                Plugin.Patch(throwClientRpc, "throw echo", prefix: Plugin.HM(t, "ThrowClientRpcPrefix"));
             }
 
             // ---- placement --------------------------------------------------
-            var serverRpcB = AccessTools.Method(pcbType, "PlaceObjectServerRpc");
-            var clientRpcB = AccessTools.Method(pcbType, "PlaceObjectClientRpc");
-            placeServerIdx = Net.RefArgIndex(serverRpcB, "grabbedObject");
-            placeClientIdx = Net.RefArgIndex(clientRpcB, "grabbedObject");
+            var placeServerRpc = AccessTools.Method(pcbType, "PlaceObjectServerRpc");
+            var placeClientRpc = AccessTools.Method(pcbType, "PlaceObjectClientRpc");
+            placeServerIdx = Net.RefArgIndex(placeServerRpc, "grabbedObject");
+            placeClientIdx = Net.RefArgIndex(placeClientRpc, "grabbedObject");
             // Placement stays on the normal round trip unless both RPCs exist and each has a
             // NetworkObjectReference parameter.
-            if (serverRpcB != null && clientRpcB != null && placeServerIdx >= 0 && placeClientIdx >= 0)
+            if (placeServerRpc != null && placeClientRpc != null && placeServerIdx >= 0 && placeClientIdx >= 0)
             {
                 // without a parameter named grabbedObject, the item is the first argument
-                if (serverRpcB.GetParameters()[placeServerIdx].Name != "grabbedObject") placeServerIdx = 0;
-                Plugin.Patch(serverRpcB, "place prediction", postfix: Plugin.HM(t, "PlaceServerRpcPostfix"));
-                Plugin.Patch(clientRpcB, "place echo", prefix: Plugin.HM(t, "PlaceClientRpcPrefix"));
+                if (placeServerRpc.GetParameters()[placeServerIdx].Name != "grabbedObject") placeServerIdx = 0;
+                Plugin.Patch(placeServerRpc, "place prediction", postfix: Plugin.HM(t, "PlaceServerRpcPostfix"));
+                Plugin.Patch(placeClientRpc, "place echo", prefix: Plugin.HM(t, "PlaceClientRpcPrefix"));
             }
 
             // ---- despawn of the held item ------------------------------------

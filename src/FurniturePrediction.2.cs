@@ -25,12 +25,12 @@ internal static class FurniturePrediction
 
     internal static void Apply()
     {
-        var pos = typeof(PlaceableObjectsSurface);
+        var surface = typeof(PlaceableObjectsSurface);
         var fp = typeof(FurniturePrediction);
 
-        Plugin.Patch(AccessTools.Method(pos, "PlaceObject"),
+        Plugin.Patch(AccessTools.Method(surface, "PlaceObject"),
             "furniture prediction", Plugin.HM(fp, "PlaceObjectPrefix"), null, null);
-        Plugin.Patch(AccessTools.Method(pos, "ConfirmPlaceOnFurnitureClientRpc"),
+        Plugin.Patch(AccessTools.Method(surface, "ConfirmPlaceOnFurnitureClientRpc"),
             "furniture echo", Plugin.HM(fp, "ConfirmPrefix"), null, null);
     }
 

@@ -39,8 +39,7 @@ namespace ItemLagFix
             {
                 // A method without a body leaves il null through the ?. and counts as resolved;
                 // only a failure while reading the body is reported as a message.
-                var body = m.GetMethodBody();
-                il = body?.GetILAsByteArray();
+                il = m.GetMethodBody()?.GetILAsByteArray();
             }
             catch (Exception e)
             {
@@ -51,7 +50,7 @@ namespace ItemLagFix
             var module = m.Module;
             // Passed to ResolveMember so that a token referring to a generic parameter of the type
             // or the method can resolve; null when there are none.
-            var type = m.DeclaringType != null && m.DeclaringType.IsGenericType ? m.DeclaringType.GetGenericArguments() : null;
+            var typeArgs = m.DeclaringType != null && m.DeclaringType.IsGenericType ? m.DeclaringType.GetGenericArguments() : null;
             var methodArgs = m.IsGenericMethod ? m.GetGenericArguments() : null;
 
             int i = 0;
@@ -96,7 +95,7 @@ namespace ItemLagFix
                         i += 4;
                         // A null result is reported by its hex token and an exception by its
                         // innermost message; either one ends the scan.
-                        try { if (module.ResolveMember(token, type, methodArgs) == null) return $"token 0x{token:x8}"; }
+                        try { if (module.ResolveMember(token, typeArgs, methodArgs) == null) return $"token 0x{token:x8}"; }
                         catch (Exception e) { return e.GetBaseException().Message; }
                         break;
                     default:

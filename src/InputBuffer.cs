@@ -66,11 +66,11 @@ namespace ItemLagFix
             // ForcePerformed is the transpiler for the use, drop and interact copies, so their
             // performed checks pass with the default context Replay supplies; the use-release copy
             // is taken unchanged.
-            var drop = new HarmonyMethod(AccessTools.Method(self, nameof(ForcePerformed)));
-            Harmony.ReversePatch(AccessTools.Method(pcType, "ActivateItem_performed"), new HarmonyMethod(AccessTools.Method(self, nameof(VanillaUse))), drop.method);
+            var forcePerformed = new HarmonyMethod(AccessTools.Method(self, nameof(ForcePerformed)));
+            Harmony.ReversePatch(AccessTools.Method(pcType, "ActivateItem_performed"), new HarmonyMethod(AccessTools.Method(self, nameof(VanillaUse))), forcePerformed.method);
             Harmony.ReversePatch(AccessTools.Method(pcType, "ActivateItem_canceled"), new HarmonyMethod(AccessTools.Method(self, nameof(VanillaUseRelease))));
-            Harmony.ReversePatch(AccessTools.Method(pcType, "Discard_performed"), new HarmonyMethod(AccessTools.Method(self, nameof(VanillaDrop))), drop.method);
-            Harmony.ReversePatch(AccessTools.Method(pcType, "Interact_performed"), new HarmonyMethod(AccessTools.Method(self, nameof(VanillaInteract))), drop.method);
+            Harmony.ReversePatch(AccessTools.Method(pcType, "Discard_performed"), new HarmonyMethod(AccessTools.Method(self, nameof(VanillaDrop))), forcePerformed.method);
+            Harmony.ReversePatch(AccessTools.Method(pcType, "Interact_performed"), new HarmonyMethod(AccessTools.Method(self, nameof(VanillaInteract))), forcePerformed.method);
 
             // These prefixes go on the live game methods; the copies made above are separate
             // methods and do not run them.

@@ -190,7 +190,7 @@ namespace ItemLagFix.V1
                     // Passing the declaring type's generic arguments lets tokens that mention its
                     // type parameters resolve; the first call resolving to Debug.Log(object)
                     // decides the answer.
-                    if (module.ResolveMethod(token, m.DeclaringType?.IsGenericType == true ? m.DeclaringType.GetGenericArguments() : null, null) == (MethodBase)debugLog)
+                    if (module.ResolveMethod(token, m.DeclaringType?.IsGenericType == true ? m.DeclaringType.GetGenericArguments() : null, null) == debugLog)
                         return true;
                 }
                 catch { /* not resolvable from this assembly - ignore it */ }

@@ -287,11 +287,11 @@ namespace ItemLagFix
                 PCB.HasGrabMethods & Compat.Has(t, "GrabObject", "GrabObjectClientRpc")
                 & Compat.AuditCode(typeof(GrabPrediction), typeof(GrabState))))
                 return;
-            var f = AccessTools.Method(t, "GrabObjectClientRpc");
-            ackRefIdx = Net.RefArgIndex(f, "grabbedObject");
+            var grabClientRpc = AccessTools.Method(t, "GrabObjectClientRpc");
+            ackRefIdx = Net.RefArgIndex(grabClientRpc, "grabbedObject");
             // GrabClientRpcPrefix reads the answer through these two indices, so prediction stays
             // off if either is missing.
-            ackBoolIdx = Array.FindIndex(f.GetParameters(), p => p.ParameterType == typeof(bool));
+            ackBoolIdx = Array.FindIndex(grabClientRpc.GetParameters(), p => p.ParameterType == typeof(bool));
             if (ackRefIdx < 0 || ackBoolIdx < 0)
             {
                 Plugin.Log.LogWarning("Grab prediction is turned off: GrabObjectClientRpc has an unexpected shape in this game version.");
@@ -300,12 +300,12 @@ namespace ItemLagFix
             // Scans the original IL for any use of a field named propsContainer; when the IL
             // cannot be read, the result falls back to whether the item-only slot member exists.
             try // reparent on grab only if the game version does so itself
-            { reparentOnGrab = PatchProcessor.GetOriginalInstructions(f).Any(
+            { reparentOnGrab = PatchProcessor.GetOriginalInstructions(grabClientRpc).Any(
                 ci => ci.operand is FieldInfo fi && fi.Name == "propsContainer"); }
             catch { reparentOnGrab = PCB.ItemOnlySlot.Exists; }
             Plugin.Patch(AccessTools.Method(t, "GrabObject"), "grab prediction",
                 Plugin.HM(self, nameof(GrabObjectPrefix)), null, null, false, null);
-            Plugin.Patch(f, "grab confirmation",
+            Plugin.Patch(grabClientRpc, "grab confirmation",
                 Plugin.HM(self, nameof(GrabClientRpcPrefix)), null, null, false, null);
         }
 
@@ -390,7 +390,7 @@ namespace ItemLagFix
                 if (ScanSensitive(mb, depth + 1, visited)) return true;
                 // An iterator method's body runs in its state machine's MoveNext, so that is
                 // scanned as well.
-                var iter = mb.GetCustomAttribute<System.Runtime.CompilerServices.IteratorStateMachineAttribute>();
+                var iter = mb.GetCustomAttribute<IteratorStateMachineAttribute>();
                 if (iter != null && ScanSensitive(AccessTools.Method(iter.StateMachineType, "MoveNext"), depth + 1, visited))
                     return true;
             }
@@ -432,8 +432,8 @@ namespace ItemLagFix
         private static bool GrabClientRpcPrefix(PlayerControllerB __instance, object[] __args)
         {
             if (!__instance.IsOwner || !Net.IsRemoteClient || !Net.IsExecutingRpc(__instance)) return true;
-            if (!Net.TryArgRef(__args, ackRefIdx, out var next) || !(__args[ackBoolIdx] is bool ok)) return true;
-            if (!States.TryGetValue(next.NetworkObjectId, out var s) || s.P != __instance)
+            if (!Net.TryArgRef(__args, ackRefIdx, out var grabbed) || !(__args[ackBoolIdx] is bool ok)) return true;
+            if (!States.TryGetValue(grabbed.NetworkObjectId, out var s) || s.P != __instance)
                 return true;
             try
             {
@@ -571,21 +571,21 @@ namespace ItemLagFix
             PCB.SwitchToItemSlot(p, s.Slot, obj);
             s.Applied = true;
 
-            GrabbableObject sw = p.currentlyHeldObjectServer;
-            if (sw == null) return;
-            sw.EnablePhysics(false);
-            sw.isHeld = true;
-            sw.hasHitGround = false;
-            sw.isInFactory = p.isInsideFactory;
-            p.SetItemInElevator(p.isInHangarShipRoom, p.isInElevator, sw);
+            GrabbableObject held = p.currentlyHeldObjectServer;
+            if (held == null) return;
+            held.EnablePhysics(false);
+            held.isHeld = true;
+            held.hasHitGround = false;
+            held.isInFactory = p.isInsideFactory;
+            p.SetItemInElevator(p.isInHangarShipRoom, p.isInElevator, held);
             StartOfRound room = p.playersManager != null ? p.playersManager : StartOfRound.Instance;
-            Transform par = sw.transform.parent;
+            Transform par = held.transform.parent;
             // Reparents only when the item is not already under the props container or elevator;
             // worldPositionStays true keeps its world pose.
             if (reparentOnGrab && par != room.propsContainer && par != room.elevatorTransform)
-                sw.transform.SetParent(sw.isInElevator ? room.elevatorTransform : room.propsContainer, true);
-            p.twoHanded = sw.itemProperties.twoHanded;
-            p.twoHandedAnimation = sw.itemProperties.twoHandedAnimation;
+                held.transform.SetParent(held.isInElevator ? room.elevatorTransform : room.propsContainer, true);
+            p.twoHanded = held.itemProperties.twoHanded;
+            p.twoHandedAnimation = held.itemProperties.twoHandedAnimation;
             // first pick-up into the utility belt slot shows the vanilla tip
             if (p.currentItemSlot == 50 && PCB.localHasGrabbedAnItemBefore.Exists
                 && !PCB.localHasGrabbedAnItemBefore.Get(StartOfRound.Instance, false))
@@ -609,8 +609,8 @@ namespace ItemLagFix
                 HUDManager.Instance.DisplayTip("Equipped to utility belt!",
                     "Press TAB to select the utility belt. This can only hold one-handed tools.",
                     isWarning: false, useSave: false, prefsKey: "LC_Tip1");
-                Image o = PCB.itemOnlySlotIconFrame.Get(HUDManager.Instance, null);
-                Animator anim = o != null ? o.GetComponent<Animator>() : null;
+                Image frame = PCB.itemOnlySlotIconFrame.Get(HUDManager.Instance, null);
+                Animator anim = frame != null ? frame.GetComponent<Animator>() : null;
                 if (anim != null)
                     anim.SetTrigger("firstTimeSelected");
                 ES3.Save("grabbedItemBefore", true, "LCGeneralSaveData");
